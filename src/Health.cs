@@ -60,6 +60,15 @@ public partial class Health : NetworkBehaviour
         RespawnRpc(position, rotation);
     }
 
+    /// <summary>
+    /// Runs on every client so the damaged player's HUD can flash.
+    /// </summary>
+    [Rpc(SendTo.Everyone)]
+    private void NotifyDamageRpc(DamageInfo info)
+    {
+        OnDamaged?.Invoke(info);
+    }
+
     [Rpc(SendTo.Everyone)]
     private void NotifyKillRpc(ulong killerId, ulong victimId, bool isHeadshot)
     {
