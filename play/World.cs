@@ -168,15 +168,15 @@ public static class World
         var mainView = Make("MainView", canvas);
         var lobbyView = Make("LobbyView", canvas);
         Set(ui, "mainView", mainView);
-        Set(ui, "createGameButton", Make("CreateGame", mainView).AddComponent<Button>());
-        Set(ui, "joinGameButton", Make("JoinGame", mainView).AddComponent<Button>());
+        Set(ui, "createGameButton", Button("CreateGame", mainView));
+        Set(ui, "joinGameButton", Button("JoinGame", mainView));
         Set(ui, "joinCodeInput", Make("JoinCode", mainView).AddComponent<TMP_InputField>());
         Set(ui, "lobbyView", lobbyView);
         Set(ui, "lobbyCodeText", Make("LobbyCode", lobbyView).AddComponent<TextMeshProUGUI>());
-        Set(ui, "copyCodeButton", Make("CopyCode", lobbyView).AddComponent<Button>());
+        Set(ui, "copyCodeButton", Button("CopyCode", lobbyView));
         Set(ui, "playerListText", Make("PlayerList", lobbyView).AddComponent<TextMeshProUGUI>());
-        Set(ui, "startGameButton", Make("StartGame", lobbyView).AddComponent<Button>());
-        Set(ui, "leaveLobbyButton", Make("LeaveLobby", lobbyView).AddComponent<Button>());
+        Set(ui, "startGameButton", Button("StartGame", lobbyView));
+        Set(ui, "leaveLobbyButton", Button("LeaveLobby", lobbyView));
         Set(ui, "statusText", Make("Status", canvas).AddComponent<TextMeshProUGUI>());
 
         Activate(network, game, lobby, session, canvas);
@@ -244,6 +244,8 @@ public static class World
     }
 
     private static Image Image(string name, GameObject parent) => Make(name, parent).AddComponent<Image>();
+
+    private static Button Button(string name, GameObject parent) => Image(name, parent).gameObject.AddComponent<Button>();
 
     private static void Box(GameObject go, Vector3 center, Vector3 size, string layer)
     {

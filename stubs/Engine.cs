@@ -355,12 +355,7 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
             RunPhase("LateUpdate");
 
-            foreach (var entry in destroys.Where(d => d.due <= Time.time).ToArray())
-            {
-                destroys.Remove(entry);
-                DestroyNow(entry.target);
-            }
-
+            // The scene loads first, so a duplicate that destroys itself in Awake is gone too.
             if (pendingScene != null)
             {
                 string scene = pendingScene;
@@ -368,6 +363,12 @@ namespace UnityEngine
                 foreach (var go in objects.Where(o => o.transform.parent == null && !o.kept).ToArray())
                     DestroyNow(go);
                 SceneManager.Loaded(scene);
+            }
+
+            foreach (var entry in destroys.Where(d => d.due <= Time.time).ToArray())
+            {
+                destroys.Remove(entry);
+                DestroyNow(entry.target);
             }
         }
 
