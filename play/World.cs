@@ -187,10 +187,10 @@ public static class World
         var level = Make("Level");
         // A long hall, so a bunny-hop chain has room to reach its cap.
         Box(Make("Floor", level), new Vector3(0f, -0.5f, 50f), new Vector3(20f, 1f, 140f), "Environment");
-        Box(Make("WallLeft", level), new Vector3(-10.5f, 2f, 50f), new Vector3(1f, 4f, 140f), "Environment");
-        Box(Make("WallRight", level), new Vector3(10.5f, 2f, 50f), new Vector3(1f, 4f, 140f), "Environment");
-        Box(Make("WallBack", level), new Vector3(0f, 2f, -20.5f), new Vector3(20f, 4f, 1f), "Environment");
-        Box(Make("WallFront", level), new Vector3(0f, 2f, 120.5f), new Vector3(20f, 4f, 1f), "Environment");
+        Box(Make("WallLeft", level), new Vector3(-10.5f, 5f, 50f), new Vector3(1f, 10f, 140f), "Environment");
+        Box(Make("WallRight", level), new Vector3(10.5f, 5f, 50f), new Vector3(1f, 10f, 140f), "Environment");
+        Box(Make("WallBack", level), new Vector3(0f, 5f, -20.5f), new Vector3(20f, 10f, 1f), "Environment");
+        Box(Make("WallFront", level), new Vector3(0f, 5f, 120.5f), new Vector3(20f, 10f, 1f), "Environment");
         // A low roof to the right of the first spawn point, for the ceiling stop.
         Box(Make("Roof", level), new Vector3(6f, 3f, 0f), new Vector3(4f, 1f, 4f), "Environment");
 

@@ -19,7 +19,7 @@ namespace UnityEngine
     {
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            Console.WriteLine($"Sound: {clip.name} at {volumeScale:0.##}");
+            Console.WriteLine($"Sound: {clip.name} at {volumeScale:0.##} from {gameObject.name}");
         }
     }
 
