@@ -209,6 +209,9 @@ namespace Unity.Netcode
             foreach (var gone in connected.Where(c => c.ClientId != ServerClientId && !clients.Contains(c.ClientId)).ToArray())
             {
                 connected.Remove(gone);
+                // As Netcode does, a gone client's objects go with it; destroying despawns first.
+                foreach (var owned in SpawnManager.SpawnedObjects.Values.Where(o => o.OwnerClientId == gone.ClientId).ToArray())
+                    Destroy(owned.gameObject);
                 OnClientDisconnectCallback?.Invoke(gone.ClientId);
             }
         }
