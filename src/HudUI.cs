@@ -243,6 +243,9 @@ public class HudUI : MonoBehaviour
         if (visibleTime > 0f)
             yield return new WaitForSeconds(visibleTime);
 
+        // An entry trimmed past the cap meanwhile is already gone.
+        if (entry == null) yield break;
+
         CanvasGroup group = entry.GetComponent<CanvasGroup>();
         if (group != null)
         {

@@ -145,7 +145,11 @@ public class LobbyManager : MonoBehaviour
         {
             // Overlapping polls can finish out of order, so an older snapshot may briefly
             // overwrite a newer one.
-            CurrentLobby = await LobbyService.Instance.GetLobbyAsync(CurrentLobby.Id);
+            string lobbyId = CurrentLobby.Id;
+            var lobby = await LobbyService.Instance.GetLobbyAsync(lobbyId);
+            // A lobby left while the request was out stays left.
+            if (CurrentLobby?.Id != lobbyId) return;
+            CurrentLobby = lobby;
             OnLobbyUpdated?.Invoke(CurrentLobby);
         }
         catch (LobbyServiceException e)

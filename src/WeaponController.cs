@@ -25,6 +25,7 @@ public class WeaponController : NetworkBehaviour
     private int currentAmmo;
     private int currentReserve;
     private float nextFireTime;
+    private float nextHitTime;
     private float reloadEndTime;
     private bool isReloading;
     private bool pendingAutoReload;
@@ -128,6 +129,7 @@ public class WeaponController : NetworkBehaviour
         isReloading = false;
         pendingAutoReload = false;
         nextFireTime = 0f;
+        nextHitTime = 0f;
 
         OnWeaponChanged?.Invoke(data);
         OnAmmoChanged?.Invoke(currentAmmo, currentReserve);
@@ -196,15 +198,21 @@ public class WeaponController : NetworkBehaviour
         }
 
         var isHeadshot = hit.collider.CompareTag("Head");
-        ApplyHitRpc(networkObject.NetworkObjectId, isHeadshot);
+        ApplyHitRpc(networkObject.NetworkObjectId, isHeadshot, hit.point);
     }
 
     [Rpc(SendTo.Server)]
-    private void ApplyHitRpc(ulong targetNetworkObjectId, bool isHeadshot)
+    private void ApplyHitRpc(ulong targetNetworkObjectId, bool isHeadshot, Vector3 hitPoint)
     {
         var weaponManager = GetComponent<WeaponManager>();
         var weapon = weaponManager.CurrentWeapon;
         if (weapon == null)
+        {
+            return;
+        }
+
+        // The server takes no more hits than the weapon fires shots, as TryFire allows them.
+        if (Time.time < nextHitTime)
         {
             return;
         }
@@ -218,6 +226,18 @@ public class WeaponController : NetworkBehaviour
         {
             return;
         }
+
+        // The server casts the shot again toward the claimed point, so a target out of range,
+        // behind the level, or hit elsewhere than claimed takes no damage.
+        var origin = firePoint.position;
+        if (!Physics.Raycast(origin, hitPoint - origin, out var check, weapon.range, environmentLayer | targetLayer)
+            || check.collider.GetComponentInParent<NetworkObject>() != targetObject
+            || check.collider.CompareTag("Head") != isHeadshot)
+        {
+            return;
+        }
+
+        nextHitTime = Time.time + weapon.FireInterval;
 
         var damage = isHeadshot
             ? Mathf.RoundToInt(weapon.damage * weapon.headshotMultiplier)

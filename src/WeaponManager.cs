@@ -71,7 +71,7 @@ public class WeaponManager : NetworkBehaviour
     {
         // Wraps forward, so with a loadout of 3 the order is 2 -> 0.
         int newIndex = (CurrentWeaponIndex.Value + 1) % weaponLoadout.Length;
-        CurrentWeaponIndex.Value = newIndex;
+        SetWeaponIndexRpc(newIndex);
     }
 
     public void SwitchPrevious()
@@ -79,6 +79,15 @@ public class WeaponManager : NetworkBehaviour
         // Adding Length before the modulo keeps the result non-negative, so with 3 slots 0 -> 2
         // instead of -1.
         int newIndex = (CurrentWeaponIndex.Value - 1 + weaponLoadout.Length) % weaponLoadout.Length;
+        SetWeaponIndexRpc(newIndex);
+    }
+
+    /// <summary>
+    /// Only the server may write the index, so the owner asks it to.
+    /// </summary>
+    [Rpc(SendTo.Server)]
+    private void SetWeaponIndexRpc(int newIndex)
+    {
         CurrentWeaponIndex.Value = newIndex;
     }
 
