@@ -2,7 +2,7 @@ using System;
 using Unity.Netcode;
 using UnityEngine;
 
-public partial class Health : NetworkBehaviour
+public class Health : NetworkBehaviour
 {
     [SerializeField] private int maxHealth = 100;
     public NetworkVariable<int> CurrentHealth = new NetworkVariable<int>(100);

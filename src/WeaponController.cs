@@ -325,9 +325,9 @@ public class WeaponController : NetworkBehaviour
         }
 
         var randomOffset = UnityEngine.Random.insideUnitCircle * Mathf.Tan(spreadAngle * Mathf.Deg2Rad);
-        var rotation = Quaternion.LookRotation(forward) * new Vector3(randomOffset.x, randomOffset.y, 1f);
+        var direction = Quaternion.LookRotation(forward) * new Vector3(randomOffset.x, randomOffset.y, 1f);
 
-        return rotation.normalized;
+        return direction.normalized;
     }
 
     private void PlayFireEffectsLocal()
